@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace SwatLogSweep {
+    public partial class App : Application {
+    }
+}
